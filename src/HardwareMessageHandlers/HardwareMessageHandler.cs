@@ -183,9 +183,9 @@ namespace HardwareMessageHandlers
             var ct = Disposed.Token;
 
 
-            // Queue<T> is not thread-safe, yet this runs on caller threads while the worker thread
-            // dequeues from it.
-            WorkQueue.Enqueue(task);
+            // Queue<T> is not thread-safe and this runs on caller threads, so every Enqueue and
+            // Dequeue holds its lock.
+            lock (WorkQueue) WorkQueue.Enqueue(task);
 
             try
             {
@@ -232,7 +232,8 @@ namespace HardwareMessageHandlers
                 {
                     try
                     {
-                        Task v = WorkQueue.Dequeue();
+                        Task v;
+                        lock (WorkQueue) v = WorkQueue.Dequeue();
                         // Start and Wait are basically syncronous, there's no reason to start the task from the dispatcher seperately from
                         // the caller as the waits are all syncronous in nature.
                         v.Start();
