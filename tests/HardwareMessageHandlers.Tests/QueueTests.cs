@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using GeneralEventArg;
-using HardwareMessageHandlers;
 using Xunit;
 
 namespace HardwareMessageHandlers.Tests
