@@ -38,11 +38,17 @@ namespace HardwareMessageHandlers
             socket.Send(Encoding.UTF8.GetBytes(message));
 
 
-            // One Receive returns at most 1024 bytes and may return only part of a reply; nothing
-            // here waits for a terminator.
+            // Reads until no more of the reply has arrived, then decodes it whole, so a reply longer
+            // than the buffer is not cut and no character is split between reads. Nothing marks a
+            // reply's end, so a part still on its way is not waited for.
             var buffer = new byte[1024];
-            var response = socket.Receive(buffer, SocketFlags.None);
-            var result = Encoding.UTF8.GetString(buffer, 0, response);
+            var received = new List<byte>();
+            do
+            {
+                var response = socket.Receive(buffer, SocketFlags.None);
+                received.AddRange(buffer.Take(response));
+            } while (socket.Available > 0);
+            var result = Encoding.UTF8.GetString(received.ToArray());
 
             // The hex dump re-encodes the decoded string with Encoding.Default rather than showing
             // the raw received bytes, so it can differ from what arrived on the wire.
@@ -68,8 +74,13 @@ namespace HardwareMessageHandlers
         public string ReceiveSocketMessageWithLogging(Socket socket, string deviceName, Logger logger)
         {
             var buffer = new byte[1024];
-            var response = socket.Receive(buffer, SocketFlags.None);
-            var result = Encoding.UTF8.GetString(buffer, 0, response);
+            var received = new List<byte>();
+            do
+            {
+                var response = socket.Receive(buffer, SocketFlags.None);
+                received.AddRange(buffer.Take(response));
+            } while (socket.Available > 0);
+            var result = Encoding.UTF8.GetString(received.ToArray());
             logger.Trace($"{deviceName} response: {result} - hex: {BitConverter.ToString(Encoding.Default.GetBytes(result))}");
             return result;
         }
@@ -77,8 +88,13 @@ namespace HardwareMessageHandlers
         public async Task<string> ReceiveSocketMessageAsyncWithLogging(Socket socket, string deviceName, Logger logger)
         {
             var buffer = new byte[1024];
-            var bytesReceived = await socket.ReceiveAsync(buffer, SocketFlags.None);
-            var response = Encoding.UTF8.GetString(buffer, 0, bytesReceived);
+            var received = new List<byte>();
+            do
+            {
+                var bytesReceived = await socket.ReceiveAsync(buffer, SocketFlags.None);
+                received.AddRange(buffer.Take(bytesReceived));
+            } while (socket.Available > 0);
+            var response = Encoding.UTF8.GetString(received.ToArray());
             logger.Trace($"{deviceName} response: {response} - hex: {BitConverter.ToString(Encoding.Default.GetBytes(response))}");
             return response;
         }

@@ -55,7 +55,8 @@ namespace Stubs
 
         private static void Echo(Stream stream)
         {
-            var buffer = new byte[1024];
+            // Large enough that a message that arrives at once is echoed in one write, as one reply.
+            var buffer = new byte[65536];
             int count;
             while ((count = stream.Read(buffer)) > 0)
                 stream.Write(buffer, 0, count);

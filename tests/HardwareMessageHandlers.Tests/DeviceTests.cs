@@ -16,6 +16,9 @@ namespace HardwareMessageHandlers.Tests
     /// </summary>
     public class DeviceTests
     {
+        // 1201 bytes in UTF-8: longer than one 1024-byte read, with a character across its end.
+        private static readonly string LongReply = "a" + new string('é', 600);
+
         private static Logger NewLogger(out MemoryTarget log)
         {
             var factory = new LogFactory();
@@ -55,6 +58,8 @@ namespace HardwareMessageHandlers.Tests
 
                 Assert.Equal("PONG", handler.AddTaskToQueueAndRun(new Task<string>(() =>
                     handler.SendSocketMessageWithLoggingAndGetResponse(socket, "PONG", "echo"))));
+                Assert.Equal(LongReply, handler.AddTaskToQueueAndRun(new Task<string>(() =>
+                    handler.SendSocketMessageWithLoggingAndGetResponse(socket, LongReply, "echo"))));
             }
             finally
             {
@@ -80,6 +85,11 @@ namespace HardwareMessageHandlers.Tests
                 handler.SendSocketMessageWithLoggingNoResponse(socket, "two", "echo", logger);
                 Assert.Equal("two", await handler.ReceiveSocketMessageAsyncWithLogging(socket, "echo", logger));
                 Assert.Contains("echo response: two - hex: 74-77-6F", log.Logs);
+
+                handler.SendSocketMessageWithLoggingNoResponse(socket, LongReply, "echo", logger);
+                Assert.Equal(LongReply, handler.ReceiveSocketMessageWithLogging(socket, "echo", logger));
+                handler.SendSocketMessageWithLoggingNoResponse(socket, LongReply, "echo", logger);
+                Assert.Equal(LongReply, await handler.ReceiveSocketMessageAsyncWithLogging(socket, "echo", logger));
             }
             finally
             {
