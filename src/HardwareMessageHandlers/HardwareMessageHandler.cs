@@ -45,8 +45,8 @@ namespace HardwareMessageHandlers
             var received = new List<byte>();
             do
             {
-                var response = socket.Receive(buffer, SocketFlags.None);
-                received.AddRange(buffer.Take(response));
+                var bytesReceived = socket.Receive(buffer, SocketFlags.None);
+                received.AddRange(buffer.Take(bytesReceived));
             } while (socket.Available > 0);
             var result = Encoding.UTF8.GetString(received.ToArray());
 
@@ -77,8 +77,8 @@ namespace HardwareMessageHandlers
             var received = new List<byte>();
             do
             {
-                var response = socket.Receive(buffer, SocketFlags.None);
-                received.AddRange(buffer.Take(response));
+                var bytesReceived = socket.Receive(buffer, SocketFlags.None);
+                received.AddRange(buffer.Take(bytesReceived));
             } while (socket.Available > 0);
             var result = Encoding.UTF8.GetString(received.ToArray());
             logger.Trace($"{deviceName} response: {result} - hex: {BitConverter.ToString(Encoding.Default.GetBytes(result))}");
@@ -248,14 +248,14 @@ namespace HardwareMessageHandlers
                 {
                     try
                     {
-                        Task v;
-                        lock (WorkQueue) v = WorkQueue.Dequeue();
+                        Task task;
+                        lock (WorkQueue) task = WorkQueue.Dequeue();
                         // Start and Wait are basically syncronous, there's no reason to start the task from the dispatcher seperately from
                         // the caller as the waits are all syncronous in nature.
-                        v.Start();
+                        task.Start();
                         // Runs the job inline on this thread, so a job that blocks stalls every
                         // job queued behind it.
-                        v.Wait();
+                        task.Wait();
                         if (WorkQueue.Count > 10)
                             Logger.Trace($"{name} Queue: {WorkQueue.Count}");
                     }
