@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using NLog;
 
 using GeneralEventArg;
-using System.Diagnostics;
 
 namespace HardwareMessageHandlers
 {
@@ -103,8 +102,7 @@ namespace HardwareMessageHandlers
         {
             // The worker thread is a foreground thread, so it keeps the process alive until
             // Dispose sets the kill flag.
-            var t = new Thread(() => QueueHandler(name));
-            t.Start();
+            new Thread(() => QueueHandler(name)).Start();
         }
 
         public event EventHandler<GeneralEventArgs> FatalError;
@@ -133,9 +131,9 @@ namespace HardwareMessageHandlers
         public void SendSerialBytesWithLogging(SerialPort port, byte[] message, string deviceName, Logger logger)
         {
             var messageOut = deviceName + " writing: ";
-            messageOut += Convert.ToHexString(message.ToArray());
+            messageOut += Convert.ToHexString(message);
             logger.Trace(messageOut);
-            port.Write(message.ToArray(), 0, message.Length);
+            port.Write(message, 0, message.Length);
         }
 
         public byte[] RecieveSerialBytesWithLogging(SerialPort port, string deviceName, Logger logger, int responseLength = 0)
