@@ -251,8 +251,8 @@ namespace HardwareMessageHandlers
                         // Start and Wait are basically syncronous, there's no reason to start the task from the dispatcher seperately from
                         // the caller as the waits are all syncronous in nature.
                         task.Start();
-                        // Runs the job inline on this thread, so a job that blocks stalls every
-                        // job queued behind it.
+                        // Waits here for the job, so a job that blocks stalls every job queued
+                        // behind it.
                         task.Wait();
                         if (WorkQueue.Count > 10)
                             Logger.Trace($"{name} Queue: {WorkQueue.Count}");
@@ -271,8 +271,8 @@ namespace HardwareMessageHandlers
         
 
         /// <summary>
-        /// Runs inside the wrapper task, so the given task's Start and Wait run on the queue
-        /// thread.
+        /// Runs inside the wrapper task, so the given task is started only when the wrapper's
+        /// turn in the queue comes.
         /// </summary>
         private object? AddReturnType(Task task)
         {
